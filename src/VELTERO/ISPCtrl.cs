@@ -1,4 +1,4 @@
-using VELTERO.XMLSerialization;
+using XMLSerialization;
 using System.Windows.Forms;
 using System;
 using System.Collections.Generic;
@@ -6,8 +6,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Reflection;
 
-
-using WinIOProxy;
 
 namespace VELTERO
 {

@@ -127,8 +127,7 @@ namespace WinISP
             }
 
             // The match does not depend on j, and break leaves only the inner loop, so the last
-            // connected display whose name is in the list ends up selected. The combo box is moved
-            // to each display as it is tested.
+            // connected display whose name is in the list ends up selected, in the combo box too.
             for (int i = 0; i < connectedMonitorList.Count; i++)
             {
                 for (int j = 0; j < _modelNames.MonitorInfoList.Count; j++)
@@ -136,11 +135,10 @@ namespace WinISP
                     checkModelName = connectedMonitorList[i].ToUpper();
                     checkModelName = checkModelName.Replace("\n", "").Replace("\r", "").Replace("\0", "");
 
-                    cboConnectedMonitor.SelectedIndex = i;
-                    
                     if (SearchModelName(checkModelName))
                     {
-                        _selectedIndex = j;
+                        cboConnectedMonitor.SelectedIndex = i;
+                        _selectedIndex = i;
                         ((GraphicCardI2CCtrl)_simI2cCtrl).SetConnectedMonitorIndex((byte)_selectedIndex);
                         _IsFindMonitor = true;
                         SetStatusMsg("Ready");
@@ -420,8 +418,9 @@ namespace WinISP
 
         /// <summary>
         /// Returns the address from an HDMI vendor block in a CEA extension (block tag 2, revision
-        /// 3), or 0 when absent. Data blocks start at byte 132; header 0x65 means tag 0x60 and
-        /// length 5, so the next header is at i + 6. Bytes 03 0C 00 are the identifier stored low
+        /// 3), or 0 when absent. Data blocks start at byte 132; a header holds the tag in its top
+        /// three bits and the length in its low five, so 0x65 means tag 0x60 and length 5, and the
+        /// next header is at i + 6. Bytes 03 0C 00 are the identifier stored low
         /// byte first, and bytes 4–5 give e.g. 0x10, 0x00 → 0x1000. The walk stops on a zero length
         /// or at byte 256. A later match overwrites an earlier one, and an out-of-range read only
         /// sets a status message.
@@ -443,8 +442,8 @@ namespace WinISP
                 {
                     while(i < 256)
                     {
-                        byte tag = (byte)(edid[i] & 0xf0);
-                        len = (byte)(edid[i] & 0x0f);
+                        byte tag = (byte)(edid[i] & 0xe0);
+                        len = (byte)(edid[i] & 0x1f);
                         if (tag == (byte)0x60 && edid[i + 1] == 3 && edid[i + 2] == 0xc && edid[i + 3] == 0)
                         {
                             result = edid[i + 4];

@@ -251,7 +251,7 @@ namespace XMLSerialization
         /// <param name="filePath">A URI string referencing the serialized file. The actual file path.</param>
         /// <param name="key">If not null, the xml will be decrypted during deserializing.</param>
         /// <returns>The deserialized object be typed of T.</returns>
-        public static T DeSerialize<T>(string filePath, SymmetricAlgorithm key)
+        public static T DeSerialize<T>(string filePath, SymmetricAlgorithm key = null)
         {
             if (string.IsNullOrEmpty(filePath))
             {

@@ -186,6 +186,8 @@ namespace WinISP.BaseClass
         /// </summary>
         public GraphicCardI2CCtrl(GPUTypes type)
         {
+            // A probe that its caller drops must not dispose the controller that all instances share.
+            GC.SuppressFinalize(this);
             switch (type)
             {
                 case GPUTypes.AMD:
@@ -294,24 +296,42 @@ namespace WinISP.BaseClass
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// Writes the EDID EEPROM (0xA0) one 8-byte page at a time, each led by its offset, and
+        /// gives the EEPROM its write time after each page.
+        /// </summary>
         public bool SetEDID(byte[] data)
         {
             unsafe
             {
                 fixed (byte* pByteArr = data)
                 {
-                    return (false);
+                    for (int offset = 0; offset < data.Length; offset += 8)
+                    {
+                        byte[] page = new byte[Math.Min(8, data.Length - offset) + 1];
+                        page[0] = (byte)offset;
+                        Array.Copy(data, offset, page, 1, page.Length - 1);
+                        if (!DDCWrite(pGraphicCardCtrl, 0xA0, (uint)page.Length, page))
+                        {
+                            return (false);
+                        }
+                        WinIOLib.DelayMs(5);
+                    }
+                    return (true);
                 }
             }
         }
 
+        /// <summary>
+        /// Reads data.Length bytes of the EDID EEPROM from offset 0.
+        /// </summary>
         public bool GetEDID(byte[] data)
         {
             unsafe
             {
                 fixed (byte* pByteArr = data)
                 {
-                    return (false);
+                    return (DDCWrite(pGraphicCardCtrl, 0xA0, 1, new byte[] { 0 }) && DDCRead(pGraphicCardCtrl, 0xA1, (uint)data.Length, data));
                 }
             }
         }
