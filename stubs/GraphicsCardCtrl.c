@@ -73,14 +73,21 @@ static void Log(char direction, unsigned char addr, const unsigned char *buf, un
     fclose(f);
 }
 
-static void SaveEdid(Display *d)
+/* Stores bytes into the EEPROM from offset on, wrapping at 256, writes its file back and
+   returns the offset after the last byte. */
+static unsigned char StoreEdid(Display *d, unsigned char offset, const unsigned char *data, unsigned int n)
 {
-    FILE *f = fopen(d->path, "wb");
+    unsigned int i;
+    FILE *f;
 
-    if (f == NULL)
-        return;
-    fwrite(d->edid, 1, sizeof d->edid, f);
-    fclose(f);
+    for (i = 0; i < n; i++)
+        d->edid[offset++] = data[i];
+    if (n > 0 && (f = fopen(d->path, "wb")) != NULL)
+    {
+        fwrite(d->edid, 1, sizeof d->edid, f);
+        fclose(f);
+    }
+    return offset;
 }
 
 /* The monitor-name descriptor's text (tag 0xFC) up to its line feed, the rest of the 13 bytes 0. */
@@ -372,11 +379,8 @@ static bool DdcCiWrite(Display *d, const unsigned char *buf, unsigned int len)
         d->edidOffset = p[2];
         d->edidXor = 0;
         for (i = 0; i < 32; i++)
-        {
-            d->edid[(unsigned char)(p[2] + i)] = p[3 + i];
             d->edidXor ^= p[3 + i];
-        }
-        SaveEdid(d);
+        StoreEdid(d, p[2], p + 3, 32);
     }
     else if (n > 0 && p[0] == 0xCC && p[1] == 0x8E)
     {
@@ -402,11 +406,7 @@ bool DDCWrite(void *handle, unsigned char slaveAddr, unsigned int wrLen, const u
         switch (slaveAddr)
         {
         case 0xA0:
-            d->edidPointer = wrBuf[0];
-            for (i = 1; i < wrLen; i++)
-                d->edid[d->edidPointer++] = wrBuf[i];
-            if (wrLen > 1)
-                SaveEdid(d);
+            d->edidPointer = StoreEdid(d, wrBuf[0], wrBuf + 1, wrLen - 1);
             ack = true;
             break;
         case 0xB2:

@@ -97,6 +97,14 @@ namespace WinISP.Tests
             byte[] edid = (byte[])Sample.Clone();
             byte[] text = System.Text.Encoding.ASCII.GetBytes((name + "\n").PadRight(13));
             Array.Copy(text, 0, edid, 95, 13);
+            return WithChecksum(edid);
+        }
+
+        /// <summary>
+        /// Sets byte 127 so that the base block sums to 0 mod 256.
+        /// </summary>
+        public static byte[] WithChecksum(byte[] edid)
+        {
             edid[127] = (byte)(256 - edid.Take(127).Sum(b => b) % 256);
             return edid;
         }

@@ -36,8 +36,7 @@ namespace WinISP.Tests
         {
             byte[] expected = (byte[])image.Clone();
             Array.Copy(display, 77, expected, 77, 13);
-            expected[127] = (byte)(256 - expected.Take(127).Sum(b => b) % 256);
-            return expected;
+            return Bench.WithChecksum(expected);
         }
 
         [Fact]
