@@ -778,7 +778,8 @@ namespace VELTERO
             else
                 UpdateProgress((int)_progSize, 0, "Verify...");
 
-            for (uint i = 0; i < _progSize; i += 0x400)
+            // A failed block is read again on the next pass, so a failed last block adds a pass.
+            for (uint i = 0; i < _progSize || isVerifyFail; i += 0x400)
             {
                 // workaround for verify retry 
                 if (isVerifyFail)

@@ -13,6 +13,9 @@ namespace VELTERO
         private const byte _BIT6 = (1 << 6);//0x40
         private const byte _BIT7 = (1 << 7);//0x80
 
+        // SMBus devices give up on a clock held low past 35 ms, so a transfer has ended by then.
+        private const int _finishTimeoutMs = 35;
+
         //check smbus base addr
         private static uint _baseAddr = 0;
         public static uint SetBaseAddr
@@ -144,7 +147,7 @@ namespace VELTERO
         {
             int startTime = GetTickCount();
 
-            while (((GetTickCount() - startTime) < ms))
+            while ((((GetTickCount() - startTime) & Int32.MaxValue) < ms))
             {
                 if (IsBusy == true)
                 {
@@ -159,7 +162,7 @@ namespace VELTERO
         {
             int startTime = GetTickCount();
 
-            while (((GetTickCount() - startTime) < ms))
+            while ((((GetTickCount() - startTime) & Int32.MaxValue) < ms))
             {
                 if (IsFinishLastCmd == true)
                 {
@@ -167,7 +170,7 @@ namespace VELTERO
                 }
                 WinIOLib.DelayUs();
             }
-            return IsBusy;
+            return IsFinishLastCmd;
         }
         private static bool IsFinishLastCmd
         {
@@ -214,7 +217,7 @@ namespace VELTERO
 
             CtrlReg = 0x40;
 
-            if (IsFinishLastCmd == true)
+            if (CheckFinish(_finishTimeoutMs) == true)
             {
                 SetByteDoneStatus();
                 return true;
@@ -232,7 +235,7 @@ namespace VELTERO
             SlvReg = slvAddr;
             CmdReg = val;
             CtrlReg = 0x45; //(byte)(_BIT6 | _BIT2 | _BIT0)
-            if (IsFinishLastCmd == true)
+            if (CheckFinish(_finishTimeoutMs) == true)
             {
                 SetByteDoneStatus();
                 return true;
@@ -251,7 +254,7 @@ namespace VELTERO
             CmdReg = offset;
             Data0Reg = val;
             CtrlReg = (byte)(_BIT6 | _BIT3 | _BIT0);
-            if (IsFinishLastCmd == true)
+            if (CheckFinish(_finishTimeoutMs) == true)
             {
                 SetByteDoneStatus();
                 return true;
@@ -271,7 +274,7 @@ namespace VELTERO
             Data0Reg = val0;
             Data1Reg = val1;
             CtrlReg = (byte)(_BIT6 | _BIT3 | _BIT2 | _BIT0);
-            if (IsFinishLastCmd == true)
+            if (CheckFinish(_finishTimeoutMs) == true)
             {
                 SetByteDoneStatus();
                 return true;
@@ -294,6 +297,8 @@ namespace VELTERO
 
             switch (len)
             {
+                case 0:
+                    return false;
                 case 1:
                     return WriteData(slvAddr, arr[0]);
                 case 2:
@@ -302,25 +307,27 @@ namespace VELTERO
                     return WriteData(slvAddr, arr[0], arr[1], arr[2]);
                 default:
                     SlvReg = slvAddr;
+                    // The command byte, then a block of the other bytes: its count goes in
+                    // before the start, and its first byte in the block data register.
                     CmdReg = arr[0];
-                    Data0Reg = arr[1];
-                    BlockDataReg = arr[2];
+                    Data0Reg = (byte)(arr.Length - 1);
+                    BlockDataReg = arr[1];
                     CtrlReg = 0x5D; //(byte)(_BIT6 | _BIT4 | _BIT3 | _BIT2 | _BIT0)
-
-                    Data0Reg = (byte)(arr.Length - 3);
 
                     if (CheckBusy(1) == false)
                     {
                         return false;
                     }
 
-                    Data0Reg = (byte)(arr.Length - 3);
-                    for (int i = 3; i < arr.Length; i++)
+                    for (int i = 2; i < arr.Length; i++)
                     {
 
                         BlockDataReg = arr[i];
                         IsBusy = false;
-                        CheckBusy(1);
+                        if (CheckBusy(1) == false)
+                        {
+                            return false;
+                        }
 
                     }
                     WinIOLib.DelayUs();

@@ -50,7 +50,7 @@ namespace VELTERO
 
         public static void ExitSingleStepMode()
         {
-            byte[] data = new byte[] { 0xC0, 0xC1, 0xFF };
+            byte[] data = new byte[] { _wrCmd, 0xC0, 0xC1, 0xFF };
             _i2cCtrl.WriteData(_slvWrAddr, data);
         }
 
@@ -446,6 +446,8 @@ namespace VELTERO
                     WriteReg(0x2B, 0xCE, (byte)(baseAddr >> 16));
                 }
 
+                // The last packet may be short; it carries only its own bytes.
+                Array.Resize(ref temp, send);
                 Array.Copy(pData, arrayOffset, temp, 0, send);
 
                 WriteRegs((byte)(offset >> 8), (byte)(offset & 0xFF), temp);

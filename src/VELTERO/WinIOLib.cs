@@ -92,7 +92,7 @@ namespace VELTERO
             return _IsInit;
         }
 
-        public static void Close()
+        public unsafe static void Close()
         {
             if (Init() == false)
             {
@@ -106,6 +106,8 @@ namespace VELTERO
                 FreeLibrary(_hMod);
                 _IsInit = false;
                 _hMod = IntPtr.Zero;
+                _lastAddr = 0;
+                _pAddr = null;
             }
         }
 
@@ -145,7 +147,7 @@ namespace VELTERO
             }
             if (_lastAddr != addr)
             {
-                _pAddr = _GetPhyAddrType((IntPtr)addr);
+                _pAddr = _GetPhyAddrType((IntPtr)(void*)addr);
                 _lastAddr = addr;
             }
             _recvVals[0] = *(_pAddr);
@@ -166,7 +168,7 @@ namespace VELTERO
 
             if (_lastAddr != addr)
             {
-                _pAddr = _GetPhyAddrType((IntPtr)addr);
+                _pAddr = _GetPhyAddrType((IntPtr)(void*)addr);
                 _lastAddr = addr;
             }
             *(_pAddr + 0) = vals[0];
@@ -210,7 +212,7 @@ namespace VELTERO
 
             if (_lastAddr != addr)
             {
-                _pAddr = _GetPhyAddrType((IntPtr)addr);
+                _pAddr = _GetPhyAddrType((IntPtr)(void*)addr);
                 _lastAddr = addr;
             }
 
@@ -226,7 +228,7 @@ namespace VELTERO
 
             if (_lastAddr != addr)
             {
-                _pAddr = _GetPhyAddrType((IntPtr)addr);
+                _pAddr = _GetPhyAddrType((IntPtr)(void*)addr);
                 _lastAddr = addr;
             }
 
@@ -293,9 +295,9 @@ namespace VELTERO
         /// </summary>
         public static void ExDelayMs(int ms)
         {
-            int Stime = GetTickCount() + ms;//毫秒
+            int Stime = GetTickCount();//毫秒
 
-            while (Stime > GetTickCount())
+            while (((GetTickCount() - Stime) & Int32.MaxValue) < ms)
             {
                 Application.DoEvents();
             }

@@ -36,7 +36,7 @@ namespace WinISP
                 string strKey, strSec;
                 strSec = "config";
                 strKey = "UIType";
-                fwc.UIType = (AccessIni.UITypes)Convert.ToInt32(GetProfileString(strSec, strKey, inipath).ToString());
+                fwc.UIType = (AccessIni.UITypes)GetProfileInt(strSec, strKey, inipath, (int)fwc.UIType);
                 strKey = "hw_name";
                 fwc.hw_name = GetProfileString(strSec, strKey, inipath).ToString();
                 strKey = "version";
@@ -50,13 +50,13 @@ namespace WinISP
                 strKey = "msg_progress";
                 fwc.msg_progress = ((GetProfileString(strSec, strKey, inipath).ToString() == "yes") ? true : false);
                 strKey = "timeout";
-                fwc.timeout = Convert.ToInt32(GetProfileString(strSec, strKey, inipath).ToString());
+                fwc.timeout = GetProfileInt(strSec, strKey, inipath, fwc.timeout);
                 strKey = "scaler_id";
-                fwc.scaler_id = Convert.ToInt32(GetProfileString(strSec, strKey, inipath).ToString());
+                fwc.scaler_id = GetProfileInt(strSec, strKey, inipath, fwc.scaler_id);
 
                 strSec = "config";
                 strKey = "checkrule";
-                fwc.checkrule = Convert.ToInt32(GetProfileString(strSec, strKey, inipath).ToString());
+                fwc.checkrule = GetProfileInt(strSec, strKey, inipath, fwc.checkrule);
 
                 return fwc;
             }
@@ -98,7 +98,7 @@ namespace WinISP
                 string strKey, strSec;
                 strSec = "Customer Type";
                 strKey = "Is Check Tester";
-                return Convert.ToBoolean(Convert.ToInt32(GetProfileString(strSec, strKey, inipath).ToString()));
+                return Convert.ToBoolean(GetProfileInt(strSec, strKey, inipath, 1));
             }
             else
                 return true;
@@ -126,6 +126,15 @@ namespace WinISP
             }
             return temp;
 
+        }
+
+        /// <summary>
+        /// The key's number, or def when the key is missing or empty.
+        /// </summary>
+        private static int GetProfileInt(string section, string key, string filePath, int def)
+        {
+            string value = GetProfileString(section, key, filePath).ToString();
+            return value == "" ? def : Convert.ToInt32(value);
         }
     }
 }

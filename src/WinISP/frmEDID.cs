@@ -39,7 +39,7 @@ namespace WinISP
 
         /// <summary>
         /// Image to be written: filled from a chosen file or from the model's file, and always
-        /// compared over 256 indices, so it is expected to hold at least 256 bytes.
+        /// compared over 256 indices, so a file of fewer than 256 bytes leaves it as it was.
         /// </summary>
         private byte[] _edid = new byte[256];
         /// <summary>
@@ -330,16 +330,19 @@ namespace WinISP
             {
                 try
                 {
-                    // Any read error, or an image too short for the grid, is swallowed with no
-                    // message.
+                    // A read error, or an image too short for the grid, is shown, and the image
+                    // to be written stays as it was.
                     using (BinaryReader reader = new BinaryReader(System.IO.File.Open(openFileDialog.FileName, FileMode.Open)))
                     {
-                        _edid = reader.ReadBytes((int)reader.BaseStream.Length);
-                        UpdateEDIDView(_edid);
+                        byte[] edid = reader.ReadBytes((int)reader.BaseStream.Length);
+                        UpdateEDIDView(edid);
+                        _edid = edid;
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    UpdateEDIDView(_edid);
+                    MessageBox.Show(ex.Message);
                 }
             }
         }
@@ -466,8 +469,16 @@ namespace WinISP
         private void btnUpdateEDID_Click(object sender, EventArgs e)
         {
             // The current image decides the file: model "ABC" at address 0x1000 loads
-            // "ABC_1000.bin" from the program folder, and a zero address loads "ABC.bin".
-            _simI2cCtrl.GetEDID(_originalEdid);
+            // "ABC_1000.bin" from the program folder, and a zero address loads "ABC.bin". A
+            // display that can't be read is not written.
+            if (!_simI2cCtrl.GetEDID(_originalEdid))
+            {
+                _errCodes = EDID_ErrorCodes.E_WriteError;
+                lblErrorCode.Text = "Error " + ((int)_errCodes);
+                WriteLog("error code : Error " + ((int)_errCodes), _logFileName);
+                SetStatusMsg("Update EDID Fail");
+                return;
+            }
             UInt16 physicalAddr = FindPhisycalAddr(_originalEdid);
             string fileName = "";
             if (physicalAddr > 0)
@@ -483,10 +494,12 @@ namespace WinISP
 
             try
             {
+                // A file too short for the grid is a file error too, and leaves _edid as it was.
                 using (BinaryReader reader = new BinaryReader(System.IO.File.Open(fileName, FileMode.Open)))
                 {
-                    _edid = reader.ReadBytes((int)reader.BaseStream.Length);
-                    UpdateEDIDView(_edid);
+                    byte[] edid = reader.ReadBytes((int)reader.BaseStream.Length);
+                    UpdateEDIDView(edid);
+                    _edid = edid;
                 }
             }
             catch (Exception ex)
@@ -602,6 +615,12 @@ namespace WinISP
                     lblErrorCode.Text = "Success";
                     SetStatusMsg("Update EDID success");
                 }
+                else
+                {
+                    _errCodes = EDID_ErrorCodes.E_VerifyError;
+                    lblErrorCode.Text = "Error " + ((int)_errCodes);
+                    SetStatusMsg("Verify EDID Fail");
+                }
             }
             else
             {
@@ -609,8 +628,7 @@ namespace WinISP
                 lblErrorCode.Text = "Error " + ((int)_errCodes);
                 SetStatusMsg("Update EDID Fail");
             }
-            // Reached after a failed write, after a verified success, or when the read-back call
-            // itself fails; the log records whatever _errCodes holds then.
+            // Reached after a failed write, a failed read-back or a verified success.
             lblErrorCode.Visible = true;
             label2.Visible = true;
             WriteLog("error code : Error " + ((int)_errCodes), _logFileName);

@@ -50,9 +50,10 @@ namespace XMLSerialization
         {
             get
             {
+                // Two first callers at once still end up with one dictionary.
                 if (_pool == null)
                 {
-                    _pool = new Dictionary<Type, XmlSerializer>(POOL_BUFFER_SIZE);
+                    System.Threading.Interlocked.CompareExchange(ref _pool, new Dictionary<Type, XmlSerializer>(POOL_BUFFER_SIZE), null);
                 }
 
                 return _pool;
@@ -70,17 +71,17 @@ namespace XMLSerialization
         {
             Type t = typeof(T);
 
-            // The check and the add happen under one lock, so two threads asking for the same new
-            // type cannot both call Add, which would throw on the duplicate key.
+            // The check, the add and the read happen under one lock, so two threads asking for the
+            // same new type cannot both call Add, and no read meets an Add half done.
             lock (Pool)
             {
                 if (!Pool.ContainsKey(t))
                 {
                     Pool.Add(t, new XmlSerializer(t));
                 }
-            }
 
-            return Pool[t];
+                return Pool[t];
+            }
         }
 
         /// <summary>
@@ -122,7 +123,7 @@ namespace XMLSerialization
                     // Rewinds the buffer so the following Read starts at the beginning of the
                     // serialized XML; without it, Read would return nothing.
                     ms.Seek(0, SeekOrigin.Begin);
-                    byte[] content = new byte[Convert.ToInt32(ms.Length) + 1];
+                    byte[] content = new byte[Convert.ToInt32(ms.Length)];
                     ms.Read(content, 0, content.Length);
                     // The XML bytes are decoded as UTF-8, encrypted as a string, and the encrypted
                     // text is encoded back to UTF-8 before writing.

@@ -114,17 +114,48 @@ namespace WinISP.Tests
         /// </summary>
         public static void AnswerFileDialog(string path)
         {
+            AnswerNextForm(open =>
+            {
+                FileDialog dialog = open.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(open) as FileDialog;
+                if (dialog == null)
+                {
+                    return false;
+                }
+                Field<ComboBox>(dialog, "fileNameComboBox").Text = path;
+                Field<Button>(dialog, "openSaveButton").PerformClick();
+                return true;
+            });
+        }
+
+        /// <summary>
+        /// Closes the next message box that opens.
+        /// </summary>
+        public static void CloseMessageBox()
+        {
+            AnswerNextForm(open =>
+            {
+                if (open.GetType().Name != "MessageBoxForm")
+                {
+                    return false;
+                }
+                open.Close();
+                return true;
+            });
+        }
+
+        /// <summary>
+        /// Offers each open form to answer, every 100 ms, until it answers one.
+        /// </summary>
+        private static void AnswerNextForm(Func<Form, bool> answer)
+        {
             Timer timer = new Timer { Interval = 100 };
             timer.Tick += (sender, e) =>
             {
                 foreach (Form open in Application.OpenForms)
                 {
-                    FileDialog dialog = open.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(open) as FileDialog;
-                    if (dialog != null)
+                    if (answer(open))
                     {
                         timer.Dispose();
-                        Field<ComboBox>(dialog, "fileNameComboBox").Text = path;
-                        Field<Button>(dialog, "openSaveButton").PerformClick();
                         return;
                     }
                 }

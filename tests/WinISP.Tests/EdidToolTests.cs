@@ -123,12 +123,13 @@ namespace WinISP.Tests
             ModelImage("VLT-27Q.bin");
             using (frmEDID form = Bench.Open())
             {
-                // The card is gone after start-up: the display can't be read, so its plain file loads.
+                // The card is gone after start-up: the display can't be read, so it isn't unlocked.
                 GraphicCardI2CCtrl.DisposeGraphicCardCtrl();
                 form.Press("btnUpdateEDID_Click");
 
                 Assert.Equal("Update EDID Fail", form.Status());
                 Assert.Equal("Error 3", form.Get<Label>("lblErrorCode").Text);
+                Assert.DoesNotContain("W B2", File.ReadAllText(Bench.DdcLog));
             }
         }
 
@@ -157,6 +158,8 @@ namespace WinISP.Tests
             string saved = Path.GetTempFileName();
             File.Delete(saved);
             string chosen = Path.GetTempFileName();
+            string tooShort = Path.GetTempFileName();
+            File.WriteAllBytes(tooShort, Enumerable.Repeat((byte)0x11, 100).ToArray());
             byte[] image = Bench.Named("VLT-27Q");
             image[10] = 0x42;
             File.WriteAllBytes(chosen, image);
@@ -172,6 +175,11 @@ namespace WinISP.Tests
                 Assert.Equal(Bench.Sample, File.ReadAllBytes(saved));
 
                 Bench.AnswerFileDialog(chosen);
+                form.Press("btnSelEDIDFile_Click");
+                Assert.Equal("42", grid.Rows[0].Cells[10].Value);
+
+                Bench.AnswerFileDialog(tooShort);
+                Bench.CloseMessageBox();
                 form.Press("btnSelEDIDFile_Click");
                 Assert.Equal("42", grid.Rows[0].Cells[10].Value);
 

@@ -21,6 +21,7 @@ namespace WinISP.Tests
                 XMLSerializerEx.Serialize(models, file, key);
 
                 Assert.DoesNotContain("<", File.ReadAllText(file));
+                Assert.DoesNotContain("\0", XmlCryptography.DecryptXML(File.ReadAllText(file), key));
                 MonitorInfo read = XMLSerializerEx.DeSerialize<MonitorInfoXML>(file, key).MonitorInfoList[0];
                 Assert.Equal("VLT-27Q", read.ModelName);
                 Assert.Equal(new List<uint> { 0x00123409, 0x80123408 }, read.Key);
@@ -43,6 +44,9 @@ namespace WinISP.Tests
             try
             {
                 Assert.False(AccessIni.IsCheckTester());
+                File.WriteAllText(Path.Combine(dir, AccessIni.pathfwconfig), "[Customer Type]\r\n");
+                AccessIni.IsShowErrorMsg = false;
+                Assert.True(AccessIni.IsCheckTester());
             }
             finally
             {

@@ -47,9 +47,12 @@ namespace WinISP.Tests
             Assert.True(ISPCtrl.ISP_Verify(image));
             image[70 * 1024 + 5] ^= 0x01;
             Assert.False(ISPCtrl.ISP_Verify(image));
+            image[70 * 1024 + 5] ^= 0x01;
+            image[image.Length - 1] ^= 0x01;
+            Assert.False(ISPCtrl.ISP_Verify(image));
             ISPCtrl.ISP_Exit();
 
-            Assert.Equal(new[] { "Erase flash procedure is Done.", "Blank check procedure is done.", "Update firmware procedure is done.", "Verification procedure is done.", "Verification procedure is fail." },
+            Assert.Equal(new[] { "Erase flash procedure is Done.", "Blank check procedure is done.", "Update firmware procedure is done.", "Verification procedure is done.", "Verification procedure is fail.", "Verification procedure is fail." },
                 messages.FindAll(m => m.EndsWith("done.") || m.EndsWith("Done.") || m.EndsWith("fail.")));
         }
 
@@ -66,6 +69,23 @@ namespace WinISP.Tests
             Environment.SetEnvironmentVariable("GRAPHICSCARDCTRL_FLASH_ID", null);
             Join();
             Assert.Equal(ISPCtrl.UNKONWN_DEVICE, ISPCtrl.SPI_Read_ID());
+        }
+
+        [Fact]
+        public void DebugPortLeavesSingleStepModeAndSendsOnlyTheLastPacketsOwnBytes()
+        {
+            Bench.Connect("INTEL", Bench.Sample);
+            Join();
+            VelteroDebugCmd.EnterSingleStepMode();
+            Assert.Equal(0x53, VelteroDebugCmd.ReadReg(0xC0, 0xC1));
+            VelteroDebugCmd.ExitSingleStepMode();
+            Assert.Equal(0xFF, VelteroDebugCmd.ReadReg(0xC0, 0xC1));
+
+            VelteroDebugCmd.SetDramData(0x10, new byte[] { 1, 2, 3, 4, 5, 6 }, 6, 4);
+            Assert.EndsWith("W B2 10 F0 10 05 06 ACK", File.ReadAllText(Bench.DdcLog).TrimEnd());
+
+            GraphicCardI2CCtrl ctrl = new GraphicCardI2CCtrl(GraphicCardI2CCtrl.GPUTypes.INTEL);
+            Assert.False(ctrl.ReadData(new byte[1]));
         }
 
         [Fact]

@@ -64,12 +64,13 @@ namespace WinISP.BaseClass
         }
 
         /// <summary>
-        /// Start a I2C Transcation
+        /// Start a I2C Transcation; as a repeated start too, after a byte left SCL low
         /// </summary>
         /// <returns></returns>
         public bool I2C_Start()
         {
             SDA = Levels.High;
+            SCL = Levels.High;
 
             if (SCL == Levels.Low || SDA == Levels.Low)
             {
@@ -206,7 +207,11 @@ namespace WinISP.BaseClass
 
             foreach (var item in arr)
             {
-                I2C_SendByte(item);
+                if (!I2C_SendByte(item))
+                {
+                    I2C_Stop();
+                    return false;
+                }
             }
             I2C_Stop();
             return true;
@@ -232,6 +237,11 @@ namespace WinISP.BaseClass
                     I2C_Stop();
                 }
             }
+            // No answer to the address on any try: nothing was read.
+            if (i == 0)
+            {
+                return 0;
+            }
 
             foreach (var item in arr)
             {
@@ -245,6 +255,10 @@ namespace WinISP.BaseClass
                         break;
                     I2C_Stop();
                 }
+            }
+            if (i == 0)
+            {
+                return 0;
             }
 
             ret = I2C_RecvByte(false);
@@ -285,7 +299,11 @@ namespace WinISP.BaseClass
 
             for (int i1 = 1; i1 < data.Length; i1++)
             {
-                I2C_SendByte(data[i1]);
+                if (!I2C_SendByte(data[i1]))
+                {
+                    I2C_Stop();
+                    return false;
+                }
             }
             I2C_Stop();
             return true;
@@ -307,9 +325,10 @@ namespace WinISP.BaseClass
             {
                 if (I2C_Start())
                 {
+                    // wrCmds[0] is the read address; without it no slave is addressed.
                     if (wrCmds == null)
                     {
-                        ack = true;
+                        I2C_Stop();
                         break;
                     }
                     ack = I2C_SendByte(wrCmds[0]);

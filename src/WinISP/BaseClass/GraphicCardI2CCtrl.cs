@@ -51,7 +51,7 @@ namespace WinISP.BaseClass
 
         public PortTypes PortType = PortTypes.NA;
 
-        GCHandle gch;// state saved from the GC
+        static GCHandle gch;// state saved from the GC
 
         #region GraphicsCardCtrl DLL - static const
         static IntPtr _hMod;
@@ -144,7 +144,7 @@ namespace WinISP.BaseClass
                 pGraphicCardCtrl = CreateGraphicCardCtrl();
                 if (pGraphicCardCtrl != IntPtr.Zero)
                 {
-                    _IsInit = true;
+                    _IsInit = InitGraphicCardCtrl(pGraphicCardCtrl);
                 }
             }
             catch (Exception ex)
@@ -169,13 +169,20 @@ namespace WinISP.BaseClass
 
         public GraphicCardI2CCtrl()
         {
+            System.Threading.Interlocked.Increment(ref _instances);
             if (_IsInit) return;
             CreateGraphicsCardCtrl();
         }
 
+        /// <summary>
+        /// The shared controller is freed with the last of the instances that share it.
+        /// </summary>
         ~GraphicCardI2CCtrl()
         {
-            FreeGraphicsCardCtrl();
+            if (System.Threading.Interlocked.Decrement(ref _instances) == 0)
+            {
+                FreeGraphicsCardCtrl();
+            }
         }
         #endregion
 
@@ -360,7 +367,7 @@ namespace WinISP.BaseClass
         /// Raw DDC read
         /// </summary>
         /// <param name="data"></param>
-        /// <param name="wrCmds"></param>
+        /// <param name="wrCmds">wrCmds[0] is the read address; without it nothing is read.</param>
         /// <returns></returns>
         public bool ReadData(byte[] data, byte[] wrCmds = null)
         {
@@ -369,7 +376,7 @@ namespace WinISP.BaseClass
             {
                 fixed (byte* pData = data)
                 {
-                    return(DDCRead(pGraphicCardCtrl, wrCmds[0], dataSize, data));
+                    return(wrCmds != null && DDCRead(pGraphicCardCtrl, wrCmds[0], dataSize, data));
                 }
             }
         }
@@ -465,6 +472,7 @@ namespace WinISP.BaseClass
         //---------------------------------------------------------------------------
         #region For singleton design
         static bool _IsInit = false;
+        static int _instances = 0;
         #endregion
 
     }
