@@ -193,8 +193,8 @@ namespace WinISP.BaseClass
         /// </summary>
         public GraphicCardI2CCtrl(GPUTypes type)
         {
-            // A probe that its caller drops must not dispose the controller that all instances share.
-            GC.SuppressFinalize(this);
+            // A probe that its caller drops is counted too, so it doesn't free the shared controller.
+            System.Threading.Interlocked.Increment(ref _instances);
             switch (type)
             {
                 case GPUTypes.AMD:
