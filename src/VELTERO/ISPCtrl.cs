@@ -171,7 +171,7 @@ namespace VELTERO
             _flashXML.FlashList.Clear();
             try
             {
-                _flashXML = XMLSerializerEx.DeSerialize<ISPCtrl.FlashXML>(GetCurrentDirectory() + "FlashList.xml", (SymmetricAlgorithm)null);
+                _flashXML = XMLSerializerEx.DeSerialize<FlashXML>(GetCurrentDirectory() + "FlashList.xml", null);
 
             }
             catch (System.Exception ex)
@@ -291,7 +291,7 @@ namespace VELTERO
         {
             byte i;
             _currentDetect.BrandName = 5;
-            _currentDetect.DeviceIndex = (byte)_flashXML.FlashList.Count;
+            _currentDetect.DeviceIndex = _flashXML.FlashList.Count;
             _currentDetect.DeviceClass = UNKONWN_DEVICE;
 
             for (i = 0; i < _flashXML.FlashList.Count; i++)
@@ -602,7 +602,7 @@ namespace VELTERO
 
             if (_currentDetect.DeviceClass != UNKONWN_DEVICE)
                 return _currentDetect.DeviceIndex;
-            else return (int)UNKONWN_DEVICE;
+            else return UNKONWN_DEVICE;
         }
 
         public static FLASHTYPE Flash

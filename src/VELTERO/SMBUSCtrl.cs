@@ -112,14 +112,14 @@ namespace VELTERO
 
         private static void SetByteDoneStatus()
         {
-            StatusReg = (byte)_BIT7;
+            StatusReg = _BIT7;
         }
 
         private static bool IsBusy
         {
             get
             {
-                if ((StatusReg & (byte)_BIT0) == (byte)_BIT0)
+                if ((StatusReg & _BIT0) == _BIT0)
                 {
                     return true;
                 }
@@ -129,7 +129,7 @@ namespace VELTERO
             {
                 if (value == true)
                 {
-                    StatusReg |= (byte)_BIT0;
+                    StatusReg |= _BIT0;
                 }
                 else
                 {
@@ -176,7 +176,7 @@ namespace VELTERO
         {
             get
             {
-                if ((StatusReg & (byte)_BIT1) == (byte)_BIT1)
+                if ((StatusReg & _BIT1) == _BIT1)
                 {
                     return true;
                 }
@@ -186,7 +186,7 @@ namespace VELTERO
             {
                 if (value == true)
                 {
-                    StatusReg |= (byte)_BIT1;
+                    StatusReg |= _BIT1;
                 }
                 else
                 {
@@ -198,7 +198,7 @@ namespace VELTERO
 
         private static bool IsDevErr()
         {
-            if ((StatusReg & (byte)_BIT2) == (byte)_BIT2)
+            if ((StatusReg & _BIT2) == _BIT2)
             {
                 return true;
             }

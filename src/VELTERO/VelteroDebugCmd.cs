@@ -230,7 +230,7 @@ namespace VELTERO
 
             WinIOLib.DelayUs(delayTime);
 
-            byte[] preBuf = new byte[] { (byte)0x6F };
+            byte[] preBuf = new byte[] { 0x6F };
             byte[] retData = new byte[recvLen];
             if (_i2cCtrl.ReadData(retData, preBuf))
             {
@@ -340,7 +340,7 @@ namespace VELTERO
 
                 if (IsDDCFormatOK(readDDCPanelName, ref slaveAddrIndex, ref lengthIndex, ref checkSumIndex))
                 {
-                    int nameLength = (Convert.ToInt32(readDDCPanelName[lengthIndex])) - 128;
+                    int nameLength = readDDCPanelName[lengthIndex] - 128;
 
                     nameLength--;
                     if (nameLength != 0)

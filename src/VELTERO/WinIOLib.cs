@@ -47,7 +47,7 @@ namespace VELTERO
         private static Int64 _dlyCnt = 0;
 
         public static int _dftI2CDlyTime = 10;
-        private static WinIOLib.GetPhyAddrType _GetPhyAddrType;
+        private static GetPhyAddrType _GetPhyAddrType;
 
         private unsafe static byte* _pAddr = null;
 

@@ -27,16 +27,16 @@ namespace WinISP
 
         public static FwConfig ReadFwConfig()
         {
-            string dir = System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            string dir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             string inipath = dir + "\\" + pathfwconfig;
-            if (System.IO.File.Exists(inipath))
+            if (File.Exists(inipath))
             {
                 FwConfig fwc = new FwConfig();
 
                 string strKey, strSec;
                 strSec = "config";
                 strKey = "UIType";
-                fwc.UIType = (AccessIni.UITypes)GetProfileInt(strSec, strKey, inipath, (int)fwc.UIType);
+                fwc.UIType = (UITypes)GetProfileInt(strSec, strKey, inipath, (int)fwc.UIType);
                 strKey = "hw_name";
                 fwc.hw_name = GetProfileString(strSec, strKey, inipath).ToString();
                 strKey = "version";
@@ -48,7 +48,7 @@ namespace WinISP
                 strKey = "cmd_update";
                 fwc.cmd_update = GetProfileString(strSec, strKey, inipath).ToString();
                 strKey = "msg_progress";
-                fwc.msg_progress = ((GetProfileString(strSec, strKey, inipath).ToString() == "yes") ? true : false);
+                fwc.msg_progress = GetProfileString(strSec, strKey, inipath).ToString() == "yes";
                 strKey = "timeout";
                 fwc.timeout = GetProfileInt(strSec, strKey, inipath, fwc.timeout);
                 strKey = "scaler_id";
@@ -113,7 +113,7 @@ namespace WinISP
                 {
                     if (IsShowErrorMsg)
                     {
-                        MessageBox.Show("section = [ " + section.ToString() + " ] key = [ " + key.ToString() + " ] \n format error !!");
+                        MessageBox.Show("section = [ " + section + " ] key = [ " + key + " ] \n format error !!");
                     }
                 }
             }
@@ -121,7 +121,7 @@ namespace WinISP
             {
                 if (IsShowErrorMsg)
                 {
-                    MessageBox.Show("section = [ " + section.ToString() + " ] key = [ " + key.ToString() + " ] \n" + ex.Message);
+                    MessageBox.Show("section = [ " + section + " ] key = [ " + key + " ] \n" + ex.Message);
                 }
             }
             return temp;

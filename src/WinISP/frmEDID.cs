@@ -53,7 +53,7 @@ namespace WinISP
         /// </summary>
         private string _selectedBinName = "";
         private ISimI2CCtrl _simI2cCtrl;
-        private WinISP.BaseClass.MonitorInfoXML _modelNames = new MonitorInfoXML();
+        private MonitorInfoXML _modelNames = new MonitorInfoXML();
         private bool _IsFindMonitor = false;
         private int _selectedIndex;
         private EDID_ErrorCodes _errCodes;
@@ -72,12 +72,12 @@ namespace WinISP
         private void SetStatusMsg(string msg)
         {
             toolStripStatusLabel1.Text = msg;
-            System.Windows.Forms.Application.DoEvents();
+            Application.DoEvents();
         }
 
         public static string GetCurrentDirectory()
         {
-            string file = System.Reflection.Assembly.GetExecutingAssembly().CodeBase.Replace("file:///", "");
+            string file = Assembly.GetExecutingAssembly().CodeBase.Replace("file:///", "");
             int len = Math.Max(file.LastIndexOf('\\'), file.LastIndexOf('/'));
             file = file.Remove(len + 1);
             return file;
@@ -306,9 +306,9 @@ namespace WinISP
                         }
                         else
                         {
-                            v = (int)edid[r * 16 + k * 2 + 1];
+                            v = edid[r * 16 + k * 2 + 1];
                             v <<= 8;
-                            v += (int)edid[r * 16 + k * 2];
+                            v += edid[r * 16 + k * 2];
                             row.Cells[k].Value = v.ToString("X4");
                         }
                     }
@@ -332,7 +332,7 @@ namespace WinISP
                 {
                     // A read error, or an image too short for the grid, is shown, and the image
                     // to be written stays as it was.
-                    using (BinaryReader reader = new BinaryReader(System.IO.File.Open(openFileDialog.FileName, FileMode.Open)))
+                    using (BinaryReader reader = new BinaryReader(File.Open(openFileDialog.FileName, FileMode.Open)))
                     {
                         byte[] edid = reader.ReadBytes((int)reader.BaseStream.Length);
                         UpdateEDIDView(edid);
@@ -441,13 +441,13 @@ namespace WinISP
             
             try
             {
-                if (edid[128] == (byte)2 && edid[129] == (byte)3)
+                if (edid[128] == 2 && edid[129] == 3)
                 {
                     while(i < 256)
                     {
                         byte tag = (byte)(edid[i] & 0xe0);
                         len = (byte)(edid[i] & 0x1f);
-                        if (tag == (byte)0x60 && edid[i + 1] == 3 && edid[i + 2] == 0xc && edid[i + 3] == 0)
+                        if (tag == 0x60 && edid[i + 1] == 3 && edid[i + 2] == 0xc && edid[i + 3] == 0)
                         {
                             result = edid[i + 4];
                             result <<= 8;
@@ -495,7 +495,7 @@ namespace WinISP
             try
             {
                 // A file too short for the grid is a file error too, and leaves _edid as it was.
-                using (BinaryReader reader = new BinaryReader(System.IO.File.Open(fileName, FileMode.Open)))
+                using (BinaryReader reader = new BinaryReader(File.Open(fileName, FileMode.Open)))
                 {
                     byte[] edid = reader.ReadBytes((int)reader.BaseStream.Length);
                     UpdateEDIDView(edid);
@@ -537,7 +537,7 @@ namespace WinISP
             {
                 checksum += _edid[i];
             }
-            _edid[127] = (byte)(256 - ((int)checksum & 0xff));
+            _edid[127] = (byte)(256 - (checksum & 0xff));
 
 
             VelteroDebugCmd.EnterDebugMode();
@@ -646,7 +646,7 @@ namespace WinISP
             {
                 try
                 {
-                    using (BinaryWriter writer = new BinaryWriter(System.IO.File.Open(saveFileDialog.FileName, FileMode.Create)))
+                    using (BinaryWriter writer = new BinaryWriter(File.Open(saveFileDialog.FileName, FileMode.Create)))
                     {
                         // Saves the image read from the display, not the file image that Update
                         // wrote.

@@ -149,7 +149,7 @@ namespace WinISP.BaseClass
             }
             catch (Exception ex)
             {
-                System.Windows.Forms.MessageBox.Show(ex.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -424,7 +424,7 @@ namespace WinISP.BaseClass
         {
             get
             {
-                return (System.Text.Encoding.ASCII.GetString(MonitorName));
+                return (Encoding.ASCII.GetString(MonitorName));
             }
         }
 
@@ -452,7 +452,7 @@ namespace WinISP.BaseClass
                             GetMonitorNameByIndex(pGraphicCardCtrl, i, modelName);
                         }
 
-                        string monitorModelName = System.Text.Encoding.ASCII.GetString(modelName);
+                        string monitorModelName = Encoding.ASCII.GetString(modelName);
                         monitorModelName = monitorModelName.Replace("\n", "").Replace("\r", "").Replace("\0", "");
                         tempMonitorModelNameCandidates.Add(monitorModelName);
                     }
