@@ -906,13 +906,11 @@ namespace VELTERO
             }
 
             uint ValidByteCount = 0;
-            ushort sum = 0;
             byte d = 0;
 
             for (uint i = 0; i < data.Length; i++)
             {
                 d = data[i];
-                sum += d;
                 if (d != 0xFF)
                 {
                     ValidByteCount = i + 1;

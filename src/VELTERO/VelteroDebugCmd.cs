@@ -120,8 +120,7 @@ namespace VELTERO
             EnterDebugMode();
             EnterSingleStepMode();
 
-            byte ucReg = 0;
-            ucReg = ReadReg(0x00, 0x63); //bring-up lock 
+            byte ucReg = ReadReg(0x00, 0x63); //bring-up lock 
             ucReg |= _BIT4;
             WriteReg(0x00, 0x63, ucReg);
 
@@ -198,14 +197,12 @@ namespace VELTERO
 
         public static bool DDC_Write(byte[] data)
         {
-            byte _length = (byte)(data.Length | 0x80);
-
             byte chk = 0;
             byte[] new_data = new byte[data.Length + 4];
 
             new_data[0] = 0x6E;
             new_data[1] = 0x51;
-            new_data[2] = _length;
+            new_data[2] = (byte)(data.Length | 0x80);
             Array.Copy(data, 0, new_data, 3, data.Length);       //new_data[3] = data[0]; and move data to new_data
 
 
@@ -215,10 +212,7 @@ namespace VELTERO
             }
             new_data[new_data.Length - 1] = chk;
 
-            bool b = false;
-            b = _i2cCtrl.WriteData(new_data);
-
-            return b;
+            return _i2cCtrl.WriteData(new_data);
         }
 
         public static byte[] DDC_Read(byte[] data, int recvLen, int delayTime = 1000)

@@ -680,7 +680,6 @@ namespace WinISP
                 sw = new StreamWriter(strpath + fileName + "_" + DateTime.Now.ToString("yyyy-MM-dd") + ".log", true);
             sw.WriteLine(DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss : ") + str);
             sw.Close();
-            sw = null;
 
         }
 
