@@ -268,7 +268,7 @@ namespace VELTERO
             ISP_WriteEnable();
 
             // MXIC 25L compatible
-            if (Flash.BrandIndex == 0x1)
+            if (Flash.BrandIndex == (byte)MBrandNameType.SFB_MXIC)
             {
                 ISP_WriteStatus1(status);
                 ISP_MXIC_WriteStatus();
@@ -290,7 +290,7 @@ namespace VELTERO
         public static byte JEDEC_FindFlashType(byte manufacture_id, byte type_id, byte dev_id)
         {
             byte i;
-            _currentDetect.BrandName = 5;
+            _currentDetect.BrandName = (byte)MBrandNameType.SFB_Max;
             _currentDetect.DeviceIndex = _flashXML.FlashList.Count;
             _currentDetect.DeviceClass = UNKONWN_DEVICE;
 
@@ -311,7 +311,7 @@ namespace VELTERO
         public static byte FindFlashType(byte Command, byte brand_id, byte dev_id)
         {
             byte i;
-            _currentDetect.BrandName = 5;
+            _currentDetect.BrandName = (byte)MBrandNameType.SFB_Max;
             _currentDetect.DeviceIndex = _flashXML.FlashList.Count;
             _currentDetect.DeviceClass = UNKONWN_DEVICE;
 
@@ -338,7 +338,7 @@ namespace VELTERO
         private static byte[] _GDFlashStatus = new byte[16];
         private static byte FindGDFlashType(byte Command, byte brand_id, byte model_id, byte dev_id)
         {
-            _currentDetect.BrandName = 5;
+            _currentDetect.BrandName = (byte)MBrandNameType.SFB_Max;
             _currentDetect.DeviceIndex = _flashXML.FlashList.Count;
             _currentDetect.DeviceClass = UNKONWN_DEVICE;
 
@@ -451,7 +451,7 @@ namespace VELTERO
 
             FindFlashType(0xAB, manufacture_id, flash_id);
 
-            if (_currentDetect.BrandName == 5)
+            if (_currentDetect.BrandName == (byte)MBrandNameType.SFB_Max)
             {
                 i2c_Start();
                 i2c_SendByte(_ispWrAddr);
@@ -532,7 +532,7 @@ namespace VELTERO
             i2c_Stop();
             ISP_EndCmd();
 
-            if (manufacture_id == 0xC8)
+            if (manufacture_id == cGD_ManufactureID)
                 FindGDFlashType(0x9F, manufacture_id, flash_model, flash_id);
             else
                 FindFlashType(0x9F, manufacture_id, flash_id);
@@ -690,19 +690,19 @@ namespace VELTERO
         public static bool ISP_Erase()
         {
             byte cmd = _blockEraseCmd;
-            uint eraseUnit = 0x10000; // 64K
+            uint eraseUnit = _blockSize;
             UpdateProgress((int)_progSize, 0, "Erase...");
             for (uint i = 0; i < _progSize;)
             {
-                if ((_progSize - i) >= 0x10000)
+                if ((_progSize - i) >= _blockSize)
                 {
                     cmd = _blockEraseCmd;
-                    eraseUnit = 0x10000;
+                    eraseUnit = _blockSize;
                 }
                 else
                 {
                     cmd =  _sectorEraseCmd;
-                    eraseUnit = 0x1000;
+                    eraseUnit = _sectorSize;
                 }
 
                 ISP_WriteEnable();
@@ -779,12 +779,12 @@ namespace VELTERO
                 UpdateProgress((int)_progSize, 0, "Verify...");
 
             // A failed block is read again on the next pass, so a failed last block adds a pass.
-            for (uint i = 0; i < _progSize || isVerifyFail; i += 0x400)
+            for (uint i = 0; i < _progSize || isVerifyFail; i += _verifySize)
             {
                 // workaround for verify retry 
                 if (isVerifyFail)
                 {
-                    i = i - 0x400;
+                    i = i - _verifySize;
                     isVerifyFail = false;
                 }
 

@@ -215,7 +215,7 @@ namespace VELTERO
 
             SlvReg = val;
 
-            CtrlReg = 0x40;
+            CtrlReg = _BIT6;
 
             if (CheckFinish(_finishTimeoutMs) == true)
             {
@@ -234,7 +234,7 @@ namespace VELTERO
             }
             SlvReg = slvAddr;
             CmdReg = val;
-            CtrlReg = 0x45; //(byte)(_BIT6 | _BIT2 | _BIT0)
+            CtrlReg = (byte)(_BIT6 | _BIT2 | _BIT0);
             if (CheckFinish(_finishTimeoutMs) == true)
             {
                 SetByteDoneStatus();
@@ -312,7 +312,7 @@ namespace VELTERO
                     CmdReg = arr[0];
                     Data0Reg = (byte)(arr.Length - 1);
                     BlockDataReg = arr[1];
-                    CtrlReg = 0x5D; //(byte)(_BIT6 | _BIT4 | _BIT3 | _BIT2 | _BIT0)
+                    CtrlReg = (byte)(_BIT6 | _BIT4 | _BIT3 | _BIT2 | _BIT0);
 
                     if (CheckBusy(1) == false)
                     {
