@@ -107,7 +107,7 @@ namespace VELTERO
         const byte cReadStatus = 0x05;
         const byte cWriteStatus = 0x01;
 
-        const byte _verfiyCmd = 0x03;
+        const byte _verifyCmd = 0x03;
         const byte cFastRead = 0x0B;
         // Page program
         const byte _pageWrCmd = 0x02;
@@ -726,13 +726,13 @@ namespace VELTERO
         public static bool ISP_Uplad(byte[] pBuf)
         {
             int size = 2 * 1024 * 1024;
-            byte[] cmd = new byte[] { _wrCmd, _verfiyCmd, 0, 0, 0 };
+            byte[] cmd = new byte[] { _wrCmd, _verifyCmd, 0, 0, 0 };
             byte rByte = 0;
             UpdateProgress(size, 0, "Upload...");
             for (uint i = 0; i < size; i += 0x400)
             {
                 cmd[0] = _wrCmd;
-                cmd[1] = _verfiyCmd;
+                cmd[1] = _verifyCmd;
                 cmd[2] = (byte)((i + _progStartAddr) >> 16);
                 cmd[3] = (byte)((i + _progStartAddr) >> 8);
                 cmd[4] = (byte)((i + _progStartAddr) & 0xFF);
@@ -767,7 +767,7 @@ namespace VELTERO
 
         public static bool ISP_Verify(byte[] pBuf = null)
         {
-            byte[] cmd = new byte[] { _wrCmd, _verfiyCmd, 0, 0, 0 };
+            byte[] cmd = new byte[] { _wrCmd, _verifyCmd, 0, 0, 0 };
             byte[] rdCmd = new byte[] { _rdCmd };
             byte[] data = new byte[_verifySize];
             byte rByte = 0;
@@ -789,7 +789,7 @@ namespace VELTERO
                 }
 
                 cmd[0] = _wrCmd;
-                cmd[1] = _verfiyCmd;
+                cmd[1] = _verifyCmd;
                 cmd[2] = (byte)((i + _progStartAddr) >> 16);
                 cmd[3] = (byte)((i + _progStartAddr) >> 8);
                 cmd[4] = (byte)((i + _progStartAddr) & 0xFF);

@@ -308,7 +308,7 @@ namespace VELTERO
         {
             byte[] preBuf = new byte[] { 0x01, 0xC9 };
             byte[] FWVersion = DDC_Read(preBuf, 11, 1000);
-            byte m_iversion = 0x00, t_iversion = 0x00;
+            byte minorVersion = 0x00, majorVersion = 0x00;
             if (FWVersion == null)
             {
                 return "";
@@ -316,11 +316,11 @@ namespace VELTERO
 
             if ((FWVersion[1] & 0x7F) == 0x08)
             {
-                m_iversion = FWVersion[9];
-                t_iversion = FWVersion[8];
+                minorVersion = FWVersion[9];
+                majorVersion = FWVersion[8];
             }
 
-            return t_iversion.ToString() + "." + m_iversion.ToString("D2");
+            return majorVersion.ToString() + "." + minorVersion.ToString("D2");
         }
 
         public static string DDC_PanelName()
@@ -387,13 +387,13 @@ namespace VELTERO
             }
 
             //Cal checksume
-            byte cheacksum = 0;
+            byte checksum = 0;
             for (int iloop = slaveAddrIdx; iloop < checkSumIdx; iloop++)
             {
-                cheacksum = (byte)(cheacksum ^ ddc[iloop]);
+                checksum = (byte)(checksum ^ ddc[iloop]);
             }
-            cheacksum = (byte)(cheacksum ^ 0x50);
-            if (cheacksum == ddc[checkSumIdx])
+            checksum = (byte)(checksum ^ 0x50);
+            if (checksum == ddc[checkSumIdx])
             {
                 slaveAddrIndex = slaveAddrIdx;
                 lengthIndex = lengthIdx;

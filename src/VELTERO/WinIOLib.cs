@@ -47,7 +47,7 @@ namespace VELTERO
         private static Int64 _dlyCnt = 0;
 
         public static int _dftI2CDlyTime = 10;
-        private static GetPhyAddrType _GetPhyAddrType;
+        private static GetPhyAddrType _getPhyAddr;
 
         private unsafe static byte* _pAddr = null;
 
@@ -81,7 +81,7 @@ namespace VELTERO
                         _IsInit = false;
                         return false;
                     }
-                    _GetPhyAddrType = (GetPhyAddrType)Marshal.GetDelegateForFunctionPointer(GetProcAddress(_hMod, "GetPhyAddr"), typeof(GetPhyAddrType));
+                    _getPhyAddr = (GetPhyAddrType)Marshal.GetDelegateForFunctionPointer(GetProcAddress(_hMod, "GetPhyAddr"), typeof(GetPhyAddrType));
                 }
                 _IsInit = true;
             }
@@ -135,7 +135,7 @@ namespace VELTERO
                 MessageBox.Show(ex.Message);
             }
 
-            return _GetPhyAddrType(vAddr);
+            return _getPhyAddr(vAddr);
         }
 
         // Little-Bytes order
@@ -147,7 +147,7 @@ namespace VELTERO
             }
             if (_lastAddr != addr)
             {
-                _pAddr = _GetPhyAddrType((IntPtr)(void*)addr);
+                _pAddr = _getPhyAddr((IntPtr)(void*)addr);
                 _lastAddr = addr;
             }
             _recvVals[0] = *(_pAddr);
@@ -168,7 +168,7 @@ namespace VELTERO
 
             if (_lastAddr != addr)
             {
-                _pAddr = _GetPhyAddrType((IntPtr)(void*)addr);
+                _pAddr = _getPhyAddr((IntPtr)(void*)addr);
                 _lastAddr = addr;
             }
             *(_pAddr + 0) = vals[0];
@@ -212,7 +212,7 @@ namespace VELTERO
 
             if (_lastAddr != addr)
             {
-                _pAddr = _GetPhyAddrType((IntPtr)(void*)addr);
+                _pAddr = _getPhyAddr((IntPtr)(void*)addr);
                 _lastAddr = addr;
             }
 
@@ -228,7 +228,7 @@ namespace VELTERO
 
             if (_lastAddr != addr)
             {
-                _pAddr = _GetPhyAddrType((IntPtr)(void*)addr);
+                _pAddr = _getPhyAddr((IntPtr)(void*)addr);
                 _lastAddr = addr;
             }
 
@@ -295,9 +295,9 @@ namespace VELTERO
         /// </summary>
         public static void ExDelayMs(int ms)
         {
-            int Stime = GetTickCount();//毫秒
+            int startTime = GetTickCount();//毫秒
 
-            while (((GetTickCount() - Stime) & Int32.MaxValue) < ms)
+            while (((GetTickCount() - startTime) & Int32.MaxValue) < ms)
             {
                 Application.DoEvents();
             }

@@ -428,7 +428,7 @@ namespace WinISP
         /// or at byte 256. A later match overwrites an earlier one, and an out-of-range read only
         /// sets a status message.
         /// </summary>
-        private UInt16 FindPhisycalAddr(byte[] edid)
+        private UInt16 FindPhysicalAddr(byte[] edid)
         {
             UInt16 result = 0;
             if (edid == null)
@@ -479,7 +479,7 @@ namespace WinISP
                 SetStatusMsg("Update EDID Fail");
                 return;
             }
-            UInt16 physicalAddr = FindPhisycalAddr(_originalEdid);
+            UInt16 physicalAddr = FindPhysicalAddr(_originalEdid);
             string fileName = "";
             if (physicalAddr > 0)
             {

@@ -211,9 +211,9 @@ namespace WinISP.Tests
                 byte[] longHdmi = Extension(new byte[] { 0x70, 0x03, 0x0C, 0x00, 0x20, 0x00 }.Concat(new byte[11]).ToArray());
                 byte[] noHdmi = Extension(video);
 
-                Assert.Equal((ushort)0x1000, form.Call("FindPhisycalAddr", behindVideo));
-                Assert.Equal((ushort)0x2000, form.Call("FindPhisycalAddr", longHdmi));
-                Assert.Equal((ushort)0, form.Call("FindPhisycalAddr", noHdmi));
+                Assert.Equal((ushort)0x1000, form.Call("FindPhysicalAddr", behindVideo));
+                Assert.Equal((ushort)0x2000, form.Call("FindPhysicalAddr", longHdmi));
+                Assert.Equal((ushort)0, form.Call("FindPhysicalAddr", noHdmi));
             }
         }
     }

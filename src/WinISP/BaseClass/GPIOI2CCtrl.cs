@@ -297,9 +297,9 @@ namespace WinISP.BaseClass
                 return false;
             }
 
-            for (int i1 = 1; i1 < data.Length; i1++)
+            for (int j = 1; j < data.Length; j++)
             {
-                if (!I2C_SendByte(data[i1]))
+                if (!I2C_SendByte(data[j]))
                 {
                     I2C_Stop();
                     return false;
@@ -342,9 +342,9 @@ namespace WinISP.BaseClass
                 return false;
             }
 
-            for (int i1 = 0; i1 < (data.Length - 1); i1++)
+            for (int j = 0; j < (data.Length - 1); j++)
             {
-                data[i1] = I2C_RecvByte(true);
+                data[j] = I2C_RecvByte(true);
             }
             data[data.Length - 1] = I2C_RecvByte(false);
             I2C_Stop();
